@@ -22,7 +22,7 @@ namespace Launcher
         private bool firstError = false;
         private bool forceKilled = false;
         private ShutdownType _exit = ShutdownType.None;
-        const string TargetDirectory = "\\data\\";
+        const string TargetDirectory = "/data/";
         const string _bucket = "universal-update-files";
         public event EventHandler<StopEventArgs> StopCompleted;
 

@@ -13,6 +13,7 @@ namespace Launcher
         [STAThread]
         static void Main()
         {
+            Costura.AssemblyLoader.Attach();
             var isNew = false;
             _mutex = new Mutex(true, "Universal_AppLauncher", out isNew);
             if(!isNew)

@@ -121,7 +121,7 @@ namespace Launcher.Git
 			if (remote == null)
 			{
 				remote = repo.Network.Remotes.Add("origin", repository);
-				repo.Network.Remotes.Update(remote, r => r.Url = repository);
+				repo.Network.Remotes.Update(remote.Name, r => r.Url = repository);
 				return;
 			}
 
@@ -132,7 +132,7 @@ namespace Launcher.Git
 				remote = repo.Network.Remotes.Add("origin", repository);
 			}
 
-			repo.Network.Remotes.Update(remote, r => r.Url = repository);
+			repo.Network.Remotes.Update(remote.Name, r => r.Url = repository);
 		}
 
 		/// <summary>
@@ -149,8 +149,8 @@ namespace Launcher.Git
 			if (repo.Network.Remotes["origin"].Url != settings.Repository)
 				return "Current repository url " + repo.Network.Remotes["origin"].Url + " does not match the url from settings: " + settings.Repository + "...";
 
-			if (repo.Head.Tip.Sha != repo.Branches["origin/" + settings.Branch].Tip.Sha)
-				return "Current commit " + repo.Head.Tip.Sha + " hash does not match the remote hash " + repo.Branches["origin/" + settings.Branch].Tip.Sha + "...";
+			if (repo.Head.Tip?.Sha != repo.Branches["origin/" + settings.Branch].Tip.Sha)
+				return "Current commit " + repo.Head.Tip?.Sha + " hash does not match the remote hash " + repo.Branches["origin/" + settings.Branch].Tip.Sha + "...";
 
 			if (repo.RetrieveStatus().IsDirty)
 				return "Working index has been changed, resetting...";
@@ -172,7 +172,7 @@ namespace Launcher.Git
 
 			fOptions.CredentialsProvider = credentials;
 			fOptions.OnTransferProgress = Callback_FetchProgress;
-			repo.Fetch("origin", fOptions);
+			Commands.Fetch(repo, "origin", refSpecs, fOptions, null);
 			return "";
 		}
 
@@ -209,7 +209,7 @@ namespace Launcher.Git
 		{
 			foreach (StatusEntry item in repo.RetrieveStatus())
 			{
-				if (item.State == FileStatus.Untracked)
+				if (item.State == FileStatus.NewInWorkdir)
 				{
 					// FilePath is relative and is appended directly, so directory must end with a
 					// separator. Only untracked entries are deleted.
@@ -244,14 +244,14 @@ namespace Launcher.Git
 
 			try
 			{
-				repo.Checkout(branch);
+				Commands.Checkout(repo, branch);
 			}
 			catch (CheckoutConflictException)
 			{
 				// On a conflict, untracked files are removed and checkout is retried once. A
 				// second conflict throws to the caller.
 				CleanWorkingChanges();
-				repo.Checkout(branch);
+				Commands.Checkout(repo, branch);
 			}
 			return null;
 		}

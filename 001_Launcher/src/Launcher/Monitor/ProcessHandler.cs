@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 
 using velneRex;
 
@@ -199,7 +200,7 @@ namespace Launcher.Monitor
                 option = SearchOption.AllDirectories;
             }
             // Searches the data subfolder and yields bare names without the extension.
-            var paths = Directory.GetFiles(Directory.GetCurrentDirectory() + "\\data\\", "*.EXE", option)
+            var paths = Directory.GetFiles(Directory.GetCurrentDirectory() + "\\data\\", "*.exe", option)
                 .Select(fileName => Path.GetFileNameWithoutExtension(fileName)).ToArray().AsEnumerable();
             foreach (var item in paths) yield return item;
         }
