@@ -1,12 +1,13 @@
 #!/usr/bin/env bash
-# Starts the launcher the way a site runs it: builds, serves the sample bucket through the stand-in
+# Starts the launcher the way a site runs it: builds if there is no build yet, serves the sample bucket through the stand-in
 # (stubs/s3), makes the sample content repository (stubs/make-content-repo.sh), copies the sample site
 # to /tmp/launcher-sample/site and runs Launcher.exe there under Mono (and Xvfb when there is no display).
 set -e
 cd "$(dirname "$0")"
 top=$(pwd)
 run=/tmp/launcher-sample
-dotnet build Launcher.slnx -nologo -v q
+bin=$top/001_Launcher/bin/Debug/net48
+[ -f "$bin/Launcher.exe" ] && [ -f 002_velneRex/example/bin/Debug/net48/Updater.exe ] || dotnet build Launcher.slnx -nologo -v q
 bash stubs/s3/setup.sh launcher-sample
 rm -rf "$run"
 mkdir -p "$run"
@@ -21,7 +22,7 @@ trap 'kill $server' EXIT
 cd "$run/site"
 export MONO_IOMAP=all
 if [ -n "$DISPLAY" ]; then
-  mono "$top/001_Launcher/bin/Debug/net48/Launcher.exe"
+  mono "$bin/Launcher.exe"
 else
-  xvfb-run -a mono "$top/001_Launcher/bin/Debug/net48/Launcher.exe"
+  xvfb-run -a mono "$bin/Launcher.exe"
 fi
