@@ -65,6 +65,13 @@ namespace Launcher.Tests
             }
         }
 
+        public static void Script(string path, string body)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, "#!/bin/sh\n" + body + "\n");
+            Sh($"chmod +x '{path}'");
+        }
+
         public static string TempFolder()
         {
             var folder = Path.Combine(Path.GetTempPath(), "launcher-tests", Guid.NewGuid().ToString("N"));
@@ -84,10 +91,11 @@ namespace Launcher.Tests
             return true;
         }
 
-        public static string Request(string path)
+        public static void Request(string path)
         {
-            using (var client = new WebClient())
-                return client.DownloadString("http://localhost:12040" + path);
+            var request = WebRequest.Create("http://localhost:12040" + path);
+            request.Timeout = 10000;
+            request.GetResponse().Close();
         }
 
         public static int Pid(string executable) => int.Parse(Sh("pgrep -n -f '^/bin/sh " + executable + "' || echo 0"));
@@ -104,15 +112,16 @@ namespace Launcher.Tests
         public readonly string Repository;
         readonly string _previous = Directory.GetCurrentDirectory();
 
-        public Site(string content = "sample/content", string settings = null)
+        public Site(string content = "sample/content", string settings = "")
         {
             Content = Path.Combine(Folder, "content");
             Repository = Path.Combine(Folder, "content.git");
             Helpers.Sh($"cp -r '{Helpers.Top}/{content}' '{Content}' && bash '{Helpers.Top}/stubs/make-content-repo.sh' '{Content}' '{Repository}'");
             Folder = Path.Combine(Folder, "site");
             Directory.CreateDirectory(Folder);
-            File.WriteAllText(Path.Combine(Folder, "launcher.config"), settings ??
-                "{\"Repository\":\"" + Repository + "\",\"Branch\":\"master\",\"Executable\":\"main.exe\",\"Username\":\"u\",\"Password\":\"p\",\"Monitoring\":true,\"Interval\":240}");
+            // Later keys of settings win over the same keys before them.
+            File.WriteAllText(Path.Combine(Folder, "launcher.config"), "{\"Repository\":\"" + Repository +
+                "\",\"Branch\":\"master\",\"Executable\":\"main.exe\",\"Username\":\"u\",\"Password\":\"p\",\"Monitoring\":true,\"Interval\":240" + settings + "}");
             File.WriteAllText(Path.Combine(Folder, "bucket.txt"), Helpers.BucketName);
             Directory.SetCurrentDirectory(Folder);
         }
@@ -142,7 +151,7 @@ namespace Launcher.Tests
         public Bucket()
         {
             velneRex.Updater.Updater.Bucket = Helpers.BucketName;
-            _server = Process.Start(new ProcessStartInfo("python3", $"'{Helpers.Top}/stubs/s3/server.py' '{Folder}'") { UseShellExecute = false });
+            _server = Process.Start(new ProcessStartInfo("python3", $"'{Helpers.Top}/stubs/s3/server.py' '{Folder}'") { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true });
             Assert.True(Helpers.WaitFor(() =>
             {
                 try { using (new TcpClient("127.0.0.1", 443)) return true; }
@@ -165,31 +174,46 @@ namespace Launcher.Tests
         }
     }
 
-    /// <summary>The launcher as Program.Main runs it: a MainForm in Application.Run, on a thread of its own.</summary>
+    /// <summary>
+    /// The launcher as Program.Main runs it: a MainForm in Application.Run. Every run takes the same thread, as
+    /// Mono's Windows Forms pumps no second thread's message loop.
+    /// </summary>
     sealed class Running : IDisposable
     {
+        static readonly System.Collections.Concurrent.BlockingCollection<Action> Runs = new System.Collections.Concurrent.BlockingCollection<Action>();
         public MainForm Form;
-        readonly Thread _thread;
+        readonly ManualResetEventSlim _exited = new ManualResetEventSlim();
 
-        public Running()
+        static Running()
         {
-            _thread = new Thread(() =>
+            var thread = new Thread(() =>
+            {
+                foreach (var run in Runs.GetConsumingEnumerable())
+                    run();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+        }
+
+        public Running(Action<MainForm> created = null)
+        {
+            Runs.Add(() =>
             {
                 Form = new MainForm();
+                created?.Invoke(Form);
                 Application.Run(Form);
+                _exited.Set();
             });
-            _thread.SetApartmentState(ApartmentState.STA);
-            _thread.Start();
         }
 
         public Controller Controller => Form.Field<Controller>("_controller");
 
+        public Label Label => Form.Field<Label>("label1");
+
         /// <summary>Waits until the first check is done: the splash is hidden once the programs run.</summary>
         public void WaitForCheck() => Assert.True(Helpers.WaitFor(() => Form != null && !Form.Visible && Label.Text == "Checking for updates..."));
 
-        public Label Label => Form.Field<Label>("label1");
-
-        public bool Exited(int seconds = 30) => _thread.Join(seconds * 1000);
+        public bool Exited(int seconds = 30) => _exited.Wait(seconds * 1000);
 
         public void Dispose()
         {
