@@ -126,9 +126,8 @@ namespace Launcher.Tests
                     Assert.False(File.Exists("old.txt"));
 
                     File.WriteAllText("a.txt", "old a");
-                    File.Delete("b.txt");
-                    Directory.CreateDirectory("b.txt");
-                    Assert.ThrowsAny<Exception>(() => velneRex.Updater.Updater.Update(links, new List<string>()));
+                    Directory.CreateDirectory("folder");
+                    Assert.ThrowsAny<Exception>(() => velneRex.Updater.Updater.Update(links, new List<string> { "folder" }));
                     Assert.Equal("old a", File.ReadAllText("a.txt"));
                 }
                 finally

@@ -1,0 +1,99 @@
+using System.Diagnostics;
+using System.IO;
+using Launcher.Monitor;
+using Xunit;
+
+namespace Launcher.Tests
+{
+    /// <summary>ProcessHandler and Server.</summary>
+    public class ProcessTests
+    {
+        static ProcessHandler Handler => ProcessHandler.GetInstance();
+
+        /// <summary>A program that logs each start; its first run exits with exitCode after half a second, later ones run on.</summary>
+        static string Program(Site site, string name, int exitCode)
+        {
+            Helpers.Script(site.Data(name), $"echo started >> \"$0.log\"\n[ $(wc -l < \"$0.log\") -gt 1 ] && exec sleep 60\nsleep 0.5\nexit {exitCode}");
+            return site.Data(name);
+        }
+
+        static int Starts(string program) => File.Exists(program + ".log") ? File.ReadAllLines(program + ".log").Length : 0;
+
+        [Fact]
+        public void RestartsByTheRules()
+        {
+            using (var site = new Site())
+            {
+                var mainExits = 0;
+                Handler.onMainExit = () => mainExits++;
+                Handler.AlwaysRestart = false;
+                var failing = Program(site, "failing.exe", 3);
+                var keepAlive = Program(site, "keepalive.exe", 0);
+                var killed = Program(site, "killed.exe", 0);
+                Handler.Start(failing, true);
+                Handler.Start(keepAlive, false);
+                Handler.Start(killed, false);
+                Assert.True(Helpers.WaitFor(() => Starts(killed) == 1));
+                Handler.Kill(killed);
+                Assert.True(Helpers.WaitFor(() => Starts(failing) == 2 && Starts(keepAlive) == 2, 20));
+                Assert.Equal(1, Starts(killed));
+                Handler.KillAll();
+
+                Handler.Start(Program(site, "clean.exe", 0), true);
+                Assert.True(Helpers.WaitFor(() => mainExits == 1));
+                Handler.AlwaysRestart = true;
+                var always = Program(site, "always.exe", 0);
+                Handler.Start(always, true);
+                Assert.True(Helpers.WaitFor(() => Starts(always) == 2, 20));
+                Assert.Equal(1, mainExits);
+            }
+        }
+
+        [Fact]
+        public void StartsOneMainAndFindsCopiesInTheFolder()
+        {
+            using (var site = new Site())
+            {
+                var first = Program(site, "first.exe", 0);
+                var pid = Handler.Start(first, true);
+                Assert.Equal(0, Handler.Start(Program(site, "second.exe", 0), true));
+                Assert.Equal(pid, Handler.Start(first, false));
+                Handler.KillAll();
+
+                File.Copy("/bin/sleep", site.Data("sleeper.exe"));
+                Process.Start(site.Data("sleeper.exe"), "60");
+                Assert.True(Handler.Connect("sleeper.exe", false));
+                Assert.True(Handler.Running("sleeper.exe"));
+                Handler.KillAll();
+
+                var leftover = Process.Start(site.Data("sleeper.exe"), "60");
+                foreach (var executable in ProcessHandler.GetExecutablesFromDirectory(true))
+                    ProcessHandler.ForceKill(executable);
+                Assert.True(leftover.WaitForExit(5000));
+            }
+        }
+
+        /// <summary>Runs continuations inline; Mono's HttpListener ends a pending GetContext with ObjectDisposedException on Stop.</summary>
+        sealed class Inline : System.Threading.SynchronizationContext
+        {
+            public override void Post(System.Threading.SendOrPostCallback callback, object state)
+            {
+                try { callback(state); }
+                catch (System.ObjectDisposedException) { }
+            }
+        }
+
+        [Fact]
+        public void ServerAnswersAndRaisesOnRequest()
+        {
+            System.Threading.SynchronizationContext.SetSynchronizationContext(new Inline());
+            var server = new Server();
+            string url = null;
+            server.OnRequest += (sender, e) => url = e.Context.Request.RawUrl;
+            server.ListenAsync();
+            Helpers.Request("/anything");
+            Assert.True(Helpers.WaitFor(() => url == "/anything", 5));
+            server.Stop();
+        }
+    }
+}
