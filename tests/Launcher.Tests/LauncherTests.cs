@@ -192,12 +192,19 @@ namespace Launcher.Tests
         }
 
         [Fact]
-        public void ResolvesAnEmbeddedAssembly()
+        public void ResolvesEmbeddedAssembliesOnceMainAttachedTheLoader()
         {
-            var name = typeof(System.Threading.Tasks.TaskEx).Assembly.GetName().FullName.Replace("Microsoft.Threading.Tasks", "Microsoft.Threading.Tasks.Extensions");
-            var assembly = Costura.AssemblyLoader.ResolveAssembly(null, new ResolveEventArgs(name));
-            Assert.Equal("Microsoft.Threading.Tasks.Extensions", assembly.GetName().Name);
-            Assert.Equal("", assembly.Location);
+            // A domain whose folder holds no General.dll: Main attaches the loader (and exits, as the mutex is held).
+            var folder = Helpers.TempFolder();
+            foreach (var file in new[] { "Launcher.exe", "Launcher.Tests.dll" })
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(folder, file));
+            var domain = AppDomain.CreateDomain("embedded", null, new AppDomainSetup { ApplicationBase = folder });
+            using (new Mutex(true, "Universal_AppLauncher"))
+                domain.ExecuteAssembly(Path.Combine(folder, "Launcher.exe"));
+            domain.DoCallBack(LoadGeneral);
+            Assert.Equal("", domain.GetData("General"));
         }
+
+        static void LoadGeneral() => AppDomain.CurrentDomain.SetData("General", System.Reflection.Assembly.Load("General").Location);
     }
 }
