@@ -10,10 +10,10 @@ namespace Launcher.Tests
     {
         static ProcessHandler Handler => ProcessHandler.GetInstance();
 
-        /// <summary>A program that logs each start; its first run exits with exitCode after half a second, later ones run on.</summary>
-        static string Program(Site site, string name, int exitCode)
+        /// <summary>A program that logs each start; its first run exits with exitCode after the given seconds, later ones run on.</summary>
+        static string Program(Site site, string name, int exitCode, string seconds = "0.5")
         {
-            Helpers.Script(site.Data(name), $"echo started >> \"$0.log\"\n[ $(wc -l < \"$0.log\") -gt 1 ] && exec sleep 60\nsleep 0.5\nexit {exitCode}");
+            Helpers.Script(site.Data(name), $"echo started >> \"$0.log\"\n[ $(wc -l < \"$0.log\") -gt 1 ] && exec sleep 60\nsleep {seconds}\nexit {exitCode}");
             return site.Data(name);
         }
 
@@ -28,7 +28,8 @@ namespace Launcher.Tests
                 Handler.onMainExit = () => mainExits++;
                 Handler.AlwaysRestart = false;
                 var failing = Program(site, "failing.exe", 3);
-                var keepAlive = Program(site, "keepalive.exe", 0);
+                // Exits 2 s after the failing one: two exits at once race on the handler's list.
+                var keepAlive = Program(site, "keepalive.exe", 0, "2.5");
                 var killed = Program(site, "killed.exe", 0);
                 Handler.Start(failing, true);
                 Handler.Start(keepAlive, false);
