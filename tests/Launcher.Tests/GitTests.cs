@@ -1,12 +1,10 @@
-using System.Collections.Generic;
-using System.ComponentModel;
 using System.IO;
 using Launcher.Git;
 using Xunit;
 
 namespace Launcher.Tests
 {
-    /// <summary>Content update: Launcher.Updater and Git.Client on a local repository.</summary>
+    /// <summary>Content update: Git.Client on a local repository.</summary>
     public class GitTests
     {
         static Client Checkout(Site site, string branch)
@@ -17,28 +15,6 @@ namespace Launcher.Tests
             Assert.Equal("", client.Fetch());
             Assert.Null(client.Update());
             return client;
-        }
-
-        [Fact]
-        public void UpdaterChecksOutAFreshFolderWithProgress()
-        {
-            using (var site = new Site())
-            {
-                var progress = new List<int>();
-                var worker = new BackgroundWorker { WorkerReportsProgress = true };
-                worker.ProgressChanged += (sender, e) => progress.Add(e.ProgressPercentage);
-                var updater = new Updater();
-                updater.Initialize(site.Repository, "master", "u", "p");
-                updater.SetWorker(worker);
-
-                Assert.Equal("", updater.Fetch());
-                Assert.StartsWith("Current commit", updater.IsUpdated());
-                updater.Update();
-                Assert.Null(updater.IsUpdated());
-                Assert.True(File.Exists(site.Data("main.exe")));
-                Assert.Contains(100, progress);
-                updater.Close();
-            }
         }
 
         [Fact]

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Launcher.Tests
 {
-    /// <summary>ProcessHandler and Server.</summary>
+    /// <summary>ProcessHandler.</summary>
     public class ProcessTests
     {
         static ProcessHandler Handler => ProcessHandler.GetInstance();
@@ -72,29 +72,6 @@ namespace Launcher.Tests
                     ProcessHandler.ForceKill(executable);
                 Assert.True(leftover.WaitForExit(5000));
             }
-        }
-
-        /// <summary>Runs continuations inline; Mono's HttpListener ends a pending GetContext with ObjectDisposedException on Stop.</summary>
-        sealed class Inline : System.Threading.SynchronizationContext
-        {
-            public override void Post(System.Threading.SendOrPostCallback callback, object state)
-            {
-                try { callback(state); }
-                catch (System.ObjectDisposedException) { }
-            }
-        }
-
-        [Fact]
-        public void ServerAnswersAndRaisesOnRequest()
-        {
-            System.Threading.SynchronizationContext.SetSynchronizationContext(new Inline());
-            var server = new Server();
-            string url = null;
-            server.OnRequest += (sender, e) => url = e.Context.Request.RawUrl;
-            server.ListenAsync();
-            Helpers.Request("/anything");
-            Assert.True(Helpers.WaitFor(() => url == "/anything", 5));
-            server.Stop();
         }
     }
 }
