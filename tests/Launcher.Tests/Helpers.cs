@@ -122,7 +122,8 @@ namespace Launcher.Tests
             // Later keys of settings win over the same keys before them.
             File.WriteAllText(Path.Combine(Folder, "launcher.config"), "{\"Repository\":\"" + Repository +
                 "\",\"Branch\":\"master\",\"Executable\":\"main.exe\",\"Username\":\"u\",\"Password\":\"p\",\"Monitoring\":true,\"Interval\":240" + settings + "}");
-            File.WriteAllText(Path.Combine(Folder, "bucket.txt"), Helpers.BucketName);
+            // bucket.txt ends with a newline, as a file saved by an editor does.
+            File.WriteAllText(Path.Combine(Folder, "bucket.txt"), Helpers.BucketName + "\n");
             Directory.SetCurrentDirectory(Folder);
         }
 

@@ -81,6 +81,7 @@ namespace Launcher.Tests
         public void UpdatesOnlyWhenLastModifiedChanged()
         {
             using (var bucket = new Bucket())
+            using (new Site())
             using (var form = new MainForm())
             {
                 bucket.Put("launcher/updates.json", "{\"9.9.9.9\":{},\"1.0.0.0\":{}}");
@@ -88,6 +89,25 @@ namespace Launcher.Tests
                 Assert.False((bool)form.Call("CheckForUpdate"));
                 Properties.Settings.Default.last_launcher_update = "";
                 Assert.True((bool)form.Call("CheckForUpdate"));
+
+                // A check that fails keeps the old marker: the same manifest, readable again, is checked again.
+                var manifest = Path.Combine(bucket.Folder, "launcher/updates.json");
+                bucket.Put("launcher/updates.json", "{\"9.9.9.9\":");
+                var modified = File.GetLastWriteTimeUtc(manifest);
+                Properties.Settings.Default.last_launcher_update = "";
+                Assert.False((bool)form.Call("CheckForUpdate"));
+                bucket.Put("launcher/updates.json", "{\"9.9.9.9\":{},\"1.0.0.0\":{}}");
+                File.SetLastWriteTimeUtc(manifest, modified);
+                Assert.True((bool)form.Call("CheckForUpdate"));
+
+                // So does a failed download of the updater: it is fetched on the next check of the same manifest.
+                File.Copy(Path.Combine(Helpers.Top, "002_velneRex/example/bin/Debug/net48/Updater.exe"), "Updater.exe");
+                bucket.Put("updater/updates.json", "{\"2.0.0.0\":{\"Updater.exe\":\"" + bucket.Url("2/Updater.exe") + "\"}}");
+                Properties.Settings.Default.last_updater_update = "";
+                Assert.ThrowsAny<Exception>(() => form.Call("DownloadUpdater"));
+                bucket.Put("2/Updater.exe", "new");
+                form.Call("DownloadUpdater");
+                Assert.Equal("new", File.ReadAllText("Updater.exe"));
             }
         }
 

@@ -383,7 +383,7 @@ namespace Launcher
                 var bucket = _bucket;
                 if (File.Exists("bucket.txt"))
                 {
-                    bucket = File.ReadAllText("bucket.txt");
+                    bucket = File.ReadAllText("bucket.txt").Trim();
                     Logger.Debug("Using bucket from bucket.txt: " + bucket);
                 }
 

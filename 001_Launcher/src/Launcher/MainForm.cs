@@ -101,8 +101,6 @@ namespace Launcher
                 velneRex.Logger.Debug("No updater update available. Last-Modified is the same.");
                 return;
             }
-            Properties.Settings.Default.last_updater_update = updaterLastMod;
-            Properties.Settings.Default.Save();
             var updaterCheck = velneRex.Updater.Updater.Check("updater", updaterVersion);
             var updaterNewVersion = updaterCheck.Item1;
             var updaterFilesToUpdate = updaterCheck.Item2;
@@ -111,10 +109,14 @@ namespace Launcher
             if (!string.IsNullOrEmpty(updaterNewVersion))
             {
                 velneRex.Logger.Debug("New version available for Updater: " + updaterVersion + " -> " + updaterNewVersion + ". Downloading...");
+                velneRex.Updater.Updater.OnFileUpdate -= OnUpdateFileUpdated;
                 velneRex.Updater.Updater.OnFileUpdate += OnUpdateFileUpdated;
                 velneRex.Updater.Updater.Update(updaterFilesToUpdate, updaterFilesToDelete);
                 velneRex.Logger.Debug("Downloading of Updater " + updaterNewVersion + " completed.");
             }
+            // Saved only once the check and download went through, so a failed one is tried again.
+            Properties.Settings.Default.last_updater_update = updaterLastMod;
+            Properties.Settings.Default.Save();
         }
 
         private bool CheckForUpdate()
@@ -125,13 +127,14 @@ namespace Launcher
                 velneRex.Logger.Debug("No launcher update available. Last-Modified is the same.");
                 return false;
             }
-            Properties.Settings.Default.last_launcher_update = lastMod;
-            Properties.Settings.Default.Save();
 
             try
             {
                 var currentVersion = System.Windows.Forms.Application.ProductVersion;
                 var result = velneRex.Updater.Updater.Check("launcher", currentVersion);
+                // Saved only after a check that went through, so a failed one is tried again.
+                Properties.Settings.Default.last_launcher_update = lastMod;
+                Properties.Settings.Default.Save();
                 if (!string.IsNullOrEmpty(result.Item1))
                 {
                     return true;
@@ -156,7 +159,7 @@ namespace Launcher
                 return "";
             }
 
-            return System.IO.File.ReadAllText("bucket.txt");
+            return System.IO.File.ReadAllText("bucket.txt").Trim();
         }
 
         private void _poller_Tick(object sender, EventArgs e)

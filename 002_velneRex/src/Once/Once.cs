@@ -35,7 +35,12 @@ namespace velneRex.Once
                 return false;
 
             _database.Add(identifier, DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss"));
-            return Write();
+            if (Write())
+                return true;
+
+            // Not written, so not kept in memory either.
+            _database.Remove(identifier);
+            return false;
         }
 
         public bool Undo(string identifier)
@@ -134,7 +139,7 @@ namespace velneRex.Once
 
                     proc.WaitForExit();
 
-                    if (proc.ExitCode > 0)
+                    if (proc.ExitCode != 0)
                     {
                         _once.Undo(file);
                         Logger.Error($"The following program exited with error code: {pathToFile} [{proc.ExitCode}]");

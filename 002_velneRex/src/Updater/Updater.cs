@@ -25,10 +25,12 @@ namespace velneRex.Updater
             httpRequest.Method = "HEAD";
             using (var httpResponse = httpRequest.GetResponse())
             {
+                // Read before Close, which disposes the response.
+                var lastModified = httpResponse.Headers["Last-Modified"];
                 httpResponse.Close();
-                if (httpResponse.Headers["Last-Modified"] != null)
+                if (lastModified != null)
                 {
-                    return httpResponse.Headers["Last-Modified"];
+                    return lastModified;
                 }
             }
 

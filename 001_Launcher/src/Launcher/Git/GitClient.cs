@@ -276,6 +276,9 @@ namespace Launcher.Git
 
 		private bool Callback_FetchProgress(TransferProgress progress)
 		{
+			// Zero total objects reports nothing, which avoids dividing by zero.
+			if (progress.TotalObjects <= 0)
+				return true;
 			//IndexerProgress first so must be 0 - 50 of the total progress.
 			var p = ((float)progress.ReceivedObjects / (float)progress.TotalObjects) * 50f;
 			OnProgressChange?.Invoke(this, new OnProgressChangeEventArgs

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -27,7 +28,8 @@ namespace Launcher.Monitor
         }
 
         private static ProcessHandler _instance;
-        private readonly Dictionary<string, ProcessCollection> _running;
+        // Exit handlers change the list from thread-pool threads, so it is a concurrent one.
+        private readonly IDictionary<string, ProcessCollection> _running;
 
         public static ProcessHandler GetInstance()
         {
@@ -40,7 +42,7 @@ namespace Launcher.Monitor
 
         private ProcessHandler()
         {
-            _running = new Dictionary<string, ProcessCollection>();
+            _running = new ConcurrentDictionary<string, ProcessCollection>();
         }
 
         public int Start(string executable, bool main)
@@ -61,8 +63,10 @@ namespace Launcher.Monitor
             {
                 return 0;
             }
-            p.EnableRaisingEvents = true;
+            // Tracked and subscribed before events are enabled, so an exit at once still finds its entry.
+            _running.Add(executable, new ProcessCollection(p, main));
             p.Exited += OnExit;
+            p.EnableRaisingEvents = true;
             if (main)
             {
                 Logger.Debug("Started main application: " + executable);
@@ -71,7 +75,6 @@ namespace Launcher.Monitor
             {
                 Logger.Debug("Started keep alive application: " + executable);
             }
-            _running.Add(executable, new ProcessCollection(p, main));
             return p.Id;
         }
 
@@ -105,14 +108,24 @@ namespace Launcher.Monitor
             {
                 // Only copies whose path contains the current folder count; same-named programs
                 // elsewhere are left alone.
-                if (process.MainModule.FileName.Contains(Directory.GetCurrentDirectory()))
+                // MainModule throws for a copy that cannot be accessed; such a copy is skipped, as in ForceKill.
+                string fileName;
+                try
+                {
+                    fileName = process.MainModule.FileName;
+                }
+                catch (Exception)
+                {
+                    continue;
+                }
+                if (fileName.Contains(Directory.GetCurrentDirectory()))
                 {
                     // Only the first matching copy is attached.
                     if (!_running.ContainsKey(executable))
                     {
-                        process.EnableRaisingEvents = true;
-                        process.Exited += OnExit;
                         _running.Add(executable, new ProcessCollection(process, main));
+                        process.Exited += OnExit;
+                        process.EnableRaisingEvents = true;
                         Logger.Debug("Reattached to already running application: " + executable);
                         return true;
                     }
@@ -143,6 +156,7 @@ namespace Launcher.Monitor
             _running.Remove(executable);
             if (p.HasExited)
             {
+                p.Dispose();
                 return;
             }
             p.Kill();
@@ -221,6 +235,7 @@ namespace Launcher.Monitor
                     // Removing the entry while enumerating is fine here because every path below
                     // returns without touching the enumerator again.
                     _running.Remove(entry.Key);
+                    p.Dispose();
                     if (AlwaysRestart)
                     {
                         if (entry.Value.main)
@@ -256,7 +271,8 @@ namespace Launcher.Monitor
                     return;
                 }
             }
-            throw new Exception("Could not find process in running list for " + p.MainModule.FileName);
+            // Kill or RestartAll removed it after its exit was raised; nothing is left to restart.
+            Logger.Error("Could not find exited process in running list");
         }
 
         private bool MainExists()
