@@ -6,15 +6,15 @@ set -e
 cd "$(dirname "$0")"
 top=$(pwd)
 run=/tmp/launcher-sample
-bin=$top/001_Launcher/bin/Debug/net48
-[ -f "$bin/Launcher.exe" ] && [ -f 002_velneRex/example/bin/Debug/net48/Updater.exe ] || dotnet build Launcher.slnx -nologo -v q
+bin=$top/Launcher/bin/Debug/net48
+[ -f "$bin/Launcher.exe" ] && [ -f velneRex/example/bin/Debug/net48/Updater.exe ] || dotnet build Launcher.slnx -nologo -v q
 bash stubs/s3/setup.sh launcher-sample
 rm -rf "$run"
 mkdir -p "$run"
 cp -r sample/site "$run/site"
 cp -r sample/bucket "$run/bucket"
 mkdir -p "$run/bucket/updater/1.0.0.0"
-cp 002_velneRex/example/bin/Debug/net48/{Updater.exe,General.dll,Newtonsoft.Json.dll} "$run/bucket/updater/1.0.0.0/"
+cp velneRex/example/bin/Debug/net48/{Updater.exe,General.dll,Newtonsoft.Json.dll} "$run/bucket/updater/1.0.0.0/"
 bash stubs/make-content-repo.sh sample/content "$run/content.git"
 python3 stubs/s3/server.py "$run/bucket" > "$run/bucket.log" 2>&1 &
 server=$!

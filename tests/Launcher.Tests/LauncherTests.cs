@@ -62,7 +62,7 @@ namespace Launcher.Tests
             using (var bucket = new Bucket())
             using (var site = new Site())
             {
-                File.Copy(Path.Combine(Helpers.Top, "002_velneRex/example/bin/Debug/net48/Updater.exe"), Path.Combine(bucket.Folder, "Updater.exe"));
+                File.Copy(Path.Combine(Helpers.Top, "velneRex/example/bin/Debug/net48/Updater.exe"), Path.Combine(bucket.Folder, "Updater.exe"));
                 bucket.Put("updater/updates.json", "{\"1.0.0.0\":{\"Updater.exe\":\"" + bucket.Url("Updater.exe") + "\"}}");
                 using (var running = new Running())
                 {
@@ -101,7 +101,7 @@ namespace Launcher.Tests
                 Assert.True((bool)form.Call("CheckForUpdate"));
 
                 // So does a failed download of the updater: it is fetched on the next check of the same manifest.
-                File.Copy(Path.Combine(Helpers.Top, "002_velneRex/example/bin/Debug/net48/Updater.exe"), "Updater.exe");
+                File.Copy(Path.Combine(Helpers.Top, "velneRex/example/bin/Debug/net48/Updater.exe"), "Updater.exe");
                 bucket.Put("updater/updates.json", "{\"2.0.0.0\":{\"Updater.exe\":\"" + bucket.Url("2/Updater.exe") + "\"}}");
                 Properties.Settings.Default.last_updater_update = "";
                 Assert.ThrowsAny<Exception>(() => form.Call("DownloadUpdater"));
