@@ -209,7 +209,7 @@ namespace Launcher.Tests
 
         public Controller Controller => Form.Field<Controller>("_controller");
 
-        public Label Label => Form.Field<Label>("label1");
+        public Label Label => Form.Field<Label>("statusLabel");
 
         /// <summary>Waits until the first check is done: the splash is hidden once the programs run.</summary>
         public void WaitForCheck() => Assert.True(Helpers.WaitFor(() => Form != null && !Form.Visible && Label.Text == "Checking for updates..."));

@@ -33,7 +33,7 @@ namespace Launcher.Tests
             using (var site = new Site())
             using (var running = new Running(form =>
             {
-                var label = form.Field<Label>("label1");
+                var label = form.Field<Label>("statusLabel");
                 labels.Add(label.Text);
                 label.TextChanged += (sender, e) => labels.Add(label.Text);
             }))

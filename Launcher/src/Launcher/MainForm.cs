@@ -33,10 +33,10 @@ namespace Launcher
 
         public void SetLabel(string label)
         {
-            label1.Invoke(new Action(() => { label1.Text = label; }));
+            statusLabel.Invoke(new Action(() => { statusLabel.Text = label; }));
         }
 
-        private void Form1_Load(object sender, EventArgs e)
+        private void MainForm_Load(object sender, EventArgs e)
         {
             velneRex.Logger.Init("launcher");
             velneRex.Logger.Debug("Launcher started");
