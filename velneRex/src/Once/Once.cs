@@ -82,8 +82,7 @@ namespace velneRex.Once
             if (!Directory.Exists(path))
                 return;
 
-            var dirResult = Directory.EnumerateFiles(path);
-            var files = dirResult.OrderBy(filename => filename).ToList();
+            var files = Directory.EnumerateFiles(path).OrderBy(filename => filename).ToList();
 
             if (files.Count <= 0)
                 return;

@@ -280,7 +280,7 @@ namespace Launcher.Git
 			if (progress.TotalObjects <= 0)
 				return true;
 			//IndexerProgress first so must be 0 - 50 of the total progress.
-			var p = ((float)progress.ReceivedObjects / (float)progress.TotalObjects) * 50f;
+			var p = ((float)progress.ReceivedObjects / progress.TotalObjects) * 50f;
 			OnProgressChange?.Invoke(this, new OnProgressChangeEventArgs
 				{
 					Progress = (int)p
@@ -296,7 +296,7 @@ namespace Launcher.Git
 			else
 			{
 				//Checkoutprogress second so must be 50 - 100 of the total progress.
-				var p = ((float)completedSteps / (float)totalSteps) * 50f;
+				var p = ((float)completedSteps / totalSteps) * 50f;
 				OnProgressChange?.Invoke(this, new OnProgressChangeEventArgs
 				{
 					Progress = (int)p + 50
